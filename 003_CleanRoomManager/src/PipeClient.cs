@@ -1,3 +1,4 @@
+using System.IO;
 using System.IO.Pipes;
 using System.Text;
 using CleanRoom.Core.Models;
@@ -71,7 +72,7 @@ public sealed class PipeClient
         CancellationToken cancellationToken = default) =>
         SendAsync(
             PipeCommand.SaveSettings,
-            System.Text.Json.JsonSerializer.Serialize(new { adminPassword = password, settings }),
+            System.Text.Json.JsonSerializer.Serialize(new { password, settings }),
             cancellationToken);
 
     public Task<PipeResponse> CreateBindingCodeAsync(
@@ -83,7 +84,7 @@ public sealed class PipeClient
             PipeCommand.CreateBindingCode,
             System.Text.Json.JsonSerializer.Serialize(new
             {
-                adminPassword = password,
+                password,
                 deviceId,
                 serverUrl
             }),

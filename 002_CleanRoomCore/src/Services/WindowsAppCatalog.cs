@@ -1,4 +1,5 @@
 using System.Reflection;
+using System.Text.RegularExpressions;
 
 namespace CleanRoom.Core.Services;
 
@@ -310,6 +311,16 @@ public static partial class WindowsAppCatalog
             return null;
         }
     }
+
+    /// <summary>进程名规范化：去掉末尾 .exe，只留字母和数字并转小写，如 "Trae CN" → "traecn"。</summary>
+    public static string NormalizeProcessName(string processName)
+    {
+        var name = processName.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? processName[..^4] : processName;
+        return NonAlphanumeric().Replace(name, string.Empty).ToLowerInvariant();
+    }
+
+    [GeneratedRegex(@"[^\p{L}\p{Nd}]")]
+    private static partial Regex NonAlphanumeric();
 
     public sealed record InstalledApp(string PackageName, string AppName, string ExecutablePath);
 }

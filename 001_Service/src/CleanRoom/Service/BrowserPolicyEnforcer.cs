@@ -170,7 +170,7 @@ public sealed class BrowserPolicyEnforcer
         }
     }
 
-    private static string? NormalizeDomain(string value)
+    internal static string? NormalizeDomain(string value)
     {
         var normalized = value.Trim();
         if (normalized.Length == 0 || normalized.Contains(' '))
