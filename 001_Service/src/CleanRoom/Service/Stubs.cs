@@ -3,12 +3,6 @@ using CleanRoom.Core.Protocols;
 
 namespace CleanRoom.Service;
 
-public sealed class PasswordHasher { }
-public sealed class JsonSettingsStore
-{
-    public Task<AppSettings> LoadAsync(string path, CancellationToken cancellationToken = default) => throw new NotImplementedException();
-    public void RegisterRecoveryAudit(CleanRoom.Core.Services.AuditLogger audit) => throw new NotImplementedException();
-}
 public sealed class PushActionDispatcher
 {
     public Task HandleAsync(FormalPush push, string source, CancellationToken cancellationToken) => throw new NotImplementedException();
@@ -17,8 +11,6 @@ public sealed class ScreenCaptureService
 {
     public static int RunHelper() => throw new NotImplementedException();
 }
-public sealed class FormalServerClient(HttpClient http) { }
-public sealed class LimitedUsageStore { }
 public sealed class HostsRuleEnforcer { }
 public static class SessionAgent { public static int Run() => throw new NotImplementedException(); }
 public static class SessionLauncher
