@@ -3,7 +3,6 @@ using CleanRoom.Core.Protocols;
 
 namespace CleanRoom.Service;
 
-public static class SessionAgent { public static int Run() => throw new NotImplementedException(); }
 public static class ServiceInstaller
 {
     public enum ProtectionTarget { ProgramDirectory, DataDirectory }
