@@ -313,7 +313,7 @@ public static partial class WindowsAppCatalog
     }
 
     /// <summary>进程名规范化：去掉末尾 .exe，只留字母和数字并转小写，如 "Trae CN" → "traecn"。</summary>
-    public static string NormalizeProcessName(string processName)
+    private static string NormalizeProcessName(string processName)
     {
         var name = processName.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? processName[..^4] : processName;
         return NonAlphanumeric().Replace(name, string.Empty).ToLowerInvariant();

@@ -9,7 +9,7 @@ namespace CleanRoom.Service;
 public sealed class ForegroundMonitor(ILogger<ForegroundMonitor> logger, JsonSettingsStore store, LimitedUsageStore usage) : BackgroundService
 {
     internal const string PipeName = "CleanRoom.Foreground";
-    private const long MaxSecondsPerLine = 5;
+    private const double MaxSecondsPerLine = 5;
     private static readonly TimeSpan LaunchInterval = TimeSpan.FromSeconds(30);
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
@@ -44,12 +44,16 @@ public sealed class ForegroundMonitor(ILogger<ForegroundMonitor> logger, JsonSet
     {
         using var reader = new StreamReader(stream);
         var last = DateTimeOffset.UtcNow;
+        var pending = 0.0;
         while (await reader.ReadLineAsync(cancellationToken) is { } line)
         {
             var now = DateTimeOffset.UtcNow;
-            // A line that arrives late (agent stalled, machine asleep) counts at most five seconds.
-            var seconds = Math.Min(MaxSecondsPerLine, (long)Math.Round((now - last).TotalSeconds));
+            // A line that arrives late (agent stalled, machine asleep) counts at most five seconds;
+            // fractions carry over to the next line.
+            pending += Math.Min(MaxSecondsPerLine, (now - last).TotalSeconds);
             last = now;
+            var seconds = (long)pending;
+            pending -= seconds;
             if (seconds > 0 && int.TryParse(line, out var processId) && processId > 0)
             {
                 await RecordAsync(processId, seconds, cancellationToken);
