@@ -57,7 +57,8 @@ public partial class StudyWebWindow : Window
             StatusText.Text = "正在加载…";
             FallbackPanel.Visibility = Visibility.Collapsed;
             Browser.Visibility = Visibility.Visible;
-            Browser.Source = new Uri(url);
+            // The latest address wins: a call dropped while the browser was initializing set it.
+            Browser.Source = new Uri(_currentUrl ?? url);
         }
         catch (Exception ex)
         {
@@ -68,8 +69,8 @@ public partial class StudyWebWindow : Window
     private async Task<bool> EnsureBrowserAsync()
     {
         if (_ready) return true;
-        // A call made while initialization is still in progress returns false and its navigation
-        // is dropped. It does not wait for the first call to finish.
+        // A call made while initialization is still in progress returns false; the first call then
+        // navigates to the latest address.
         if (_initializing) return false;
         _initializing = true;
         try

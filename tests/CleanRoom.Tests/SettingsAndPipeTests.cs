@@ -45,14 +45,14 @@ public class SettingsAndPipeTests
             settings.ProtectionEnabled = false;
             settings.BindingState = BindingState.Bound;
             settings.ManualLoginSecret = "manual";
-            settings.ServerToken = "token";
+            settings.ServerToken = "a+b/c=";
             settings.MemberId = 42;
             settings.KidName = "小明";
         });
         await harness.StartPipeAsync();
 
         var study = ServiceHarness.Payload<JsonElement>(await harness.Client.GetStudyWebUrlAsync());
-        Assert.Equal(StudyCopilot.BuildTasksUrl(42, "token"), study.GetProperty("url").GetString());
+        Assert.EndsWith("&memberId=42&token=a%2Bb%2Fc%3D", study.GetProperty("url").GetString());
         var login = ServiceHarness.Payload<JsonElement>(await harness.Client.GetLoginInfoAsync());
         Assert.True(login.GetProperty("hasManualSecret").GetBoolean());
         Assert.True(login.GetProperty("loggedIn").GetBoolean());

@@ -19,7 +19,7 @@ public static class StudyCopilot
         var url = $"{WebBaseUrl}{TasksPath}?taskId=0&type=1&isAi=0&studyType=-1&reportWordType=0&source=null";
         // Zero or negative ids are left out; memberId 42 appends "&memberId=42".
         if (memberId > 0) { url += $"&memberId={memberId}"; }
-        if (!string.IsNullOrWhiteSpace(token)) { url += $"&token={token}"; }
+        if (!string.IsNullOrWhiteSpace(token)) { url += $"&token={Uri.EscapeDataString(token)}"; }
 
         return url;
     }

@@ -26,17 +26,27 @@ public sealed class AuditLogger
     public async Task<IReadOnlyList<AuditEntry>> ReadRecentAsync(int maxEntries = 200, CancellationToken cancellationToken = default)
     {
         var entries = new List<AuditEntry>(maxEntries);
-        foreach (var filePath in new[] { _previousPath, _path })
+        // Reads take the write gate, so an append or a rotation cannot run between the existence
+        // check and the read.
+        await _gate.WaitAsync(cancellationToken);
+        try
         {
-            if (!File.Exists(filePath)) continue;
-            var lines = await File.ReadAllLinesAsync(filePath, cancellationToken);
-            foreach (var line in lines)
+            foreach (var filePath in new[] { _previousPath, _path })
             {
-                // A malformed line throws here and fails the whole read; a line that deserializes
-                // to null is skipped.
-                var entry = JsonSerializer.Deserialize<AuditEntry>(line, _options);
-                if (entry is not null) entries.Add(entry);
+                if (!File.Exists(filePath)) continue;
+                var lines = await File.ReadAllLinesAsync(filePath, cancellationToken);
+                foreach (var line in lines)
+                {
+                    // A malformed line throws here and fails the whole read; a line that deserializes
+                    // to null is skipped.
+                    var entry = JsonSerializer.Deserialize<AuditEntry>(line, _options);
+                    if (entry is not null) entries.Add(entry);
+                }
             }
+        }
+        finally
+        {
+            _gate.Release();
         }
 
         // Entries are gathered oldest file first, so TakeLast keeps the newest; the count is
@@ -108,8 +118,7 @@ public sealed class AuditLogger
             security.AddAccessRule(
                 new FileSystemAccessRule(
                     new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null),
-                    FileSystemRights.ListDirectory | FileSystemRights.CreateFiles |
-                    FileSystemRights.AppendData | FileSystemRights.ReadExtendedAttributes |
+                    FileSystemRights.ListDirectory | FileSystemRights.AppendData | FileSystemRights.ReadExtendedAttributes |
                     FileSystemRights.WriteExtendedAttributes | FileSystemRights.ReadAttributes |
                     FileSystemRights.WriteAttributes | FileSystemRights.ReadPermissions,
                     AccessControlType.Allow));

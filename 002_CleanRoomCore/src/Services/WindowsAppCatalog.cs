@@ -217,8 +217,8 @@ public static partial class WindowsAppCatalog
         foreach (var (startMenu, ownerHome) in startMenuRoots)
         {
             IEnumerable<string> shortcuts;
-            // If one start menu cannot be enumerated, only that root is skipped.
-            try { shortcuts = Directory.EnumerateFiles(startMenu, "*.lnk", SearchOption.AllDirectories); }
+            // The list is taken inside the try, so an unreadable subfolder skips only that root.
+            try { shortcuts = Directory.EnumerateFiles(startMenu, "*.lnk", SearchOption.AllDirectories).ToList(); }
             catch { continue; }
 
             foreach (var shortcut in shortcuts)
