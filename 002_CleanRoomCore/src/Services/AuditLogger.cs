@@ -118,7 +118,8 @@ public sealed class AuditLogger
             security.AddAccessRule(
                 new FileSystemAccessRule(
                     new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null),
-                    FileSystemRights.ListDirectory | FileSystemRights.AppendData | FileSystemRights.ReadExtendedAttributes |
+                    FileSystemRights.ListDirectory |
+                    FileSystemRights.AppendData | FileSystemRights.ReadExtendedAttributes |
                     FileSystemRights.WriteExtendedAttributes | FileSystemRights.ReadAttributes |
                     FileSystemRights.WriteAttributes | FileSystemRights.ReadPermissions,
                     AccessControlType.Allow));
