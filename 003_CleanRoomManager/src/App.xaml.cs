@@ -47,14 +47,14 @@ namespace CleanRoom.Manager
 		/// </summary>
 		private static bool IsLockScreenMode(string[] args)
 		{
-			return args.Any(arg => string.Equals(arg, "--lock-screen", StringComparison.OrdinalIgnoreCase))
-				|| Environment.GetCommandLineArgs().Any(arg => string.Equals(arg, "--lock-screen", StringComparison.OrdinalIgnoreCase));
+			return args.Any(arg => string.Equals(arg, LockScreenProtocol.PageArgument, StringComparison.OrdinalIgnoreCase))
+				|| Environment.GetCommandLineArgs().Any(arg => string.Equals(arg, LockScreenProtocol.PageArgument, StringComparison.OrdinalIgnoreCase));
 		}
 
 		private static bool IsAppBlockNoticeMode(string[] args)
 		{
-			return args.Any(arg => string.Equals(arg, "--app-block-notice", StringComparison.OrdinalIgnoreCase))
-				|| Environment.GetCommandLineArgs().Any(arg => string.Equals(arg, "--app-block-notice", StringComparison.OrdinalIgnoreCase));
+			return args.Any(arg => string.Equals(arg, AppBlockNoticeProtocol.NoticeArgument, StringComparison.OrdinalIgnoreCase))
+				|| Environment.GetCommandLineArgs().Any(arg => string.Equals(arg, AppBlockNoticeProtocol.NoticeArgument, StringComparison.OrdinalIgnoreCase));
 		}
 	}
 }

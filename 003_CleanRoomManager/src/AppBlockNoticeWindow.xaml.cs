@@ -18,7 +18,7 @@ public partial class AppBlockNoticeWindow : Window
 		InitializeComponent();
 		_autoCloseTimer = new DispatcherTimer(DispatcherPriority.Normal, Dispatcher)
 		{
-			Interval = TimeSpan.FromSeconds(6)
+			Interval = TimeSpan.FromSeconds(AppBlockNoticeProtocol.AutoCloseSeconds)
 		};
 		_autoCloseTimer.Tick += (_, _) => BeginClose();
 		MouseLeftButtonDown += (_, _) => BeginClose();
@@ -52,10 +52,10 @@ public partial class AppBlockNoticeWindow : Window
 	private void ApplyNoticeContent()
 	{
 		var (appName, reason) = ReadArguments();
-		tvTitle.Text = "应用已被限制使用";
+		tvTitle.Text = AppBlockNoticeProtocol.Title;
 		tvAppName.Text = string.IsNullOrWhiteSpace(appName) ? "该应用" : appName;
 		tvReason.Text = AppBlockNoticeProtocol.DescribeReason(reason);
-		tvSubTip.Text = "如需使用，请联系家长";
+		tvSubTip.Text = AppBlockNoticeProtocol.SubTip;
 	}
 
 	private static (string? AppName, string? Reason) ReadArguments()
@@ -65,7 +65,7 @@ public partial class AppBlockNoticeWindow : Window
 			var args = Environment.GetCommandLineArgs();
 			for (var i = 0; i < args.Length; i++)
 			{
-				if (!string.Equals(args[i], "--app-block-notice", StringComparison.OrdinalIgnoreCase))
+				if (!string.Equals(args[i], AppBlockNoticeProtocol.NoticeArgument, StringComparison.OrdinalIgnoreCase))
 				{
 					continue;
 				}

@@ -46,8 +46,8 @@ public partial class LockScreenWindow : Window
 		// tray process that never connects still leaves the screen locked.
 		ApplyState(new LockScreenMessage
 		{
-			Command = "show",
-			Tip = "此设备已被家长锁屏\n如需继续使用，请联系家长解锁",
+			Command = LockScreenProtocol.CommandShow,
+			Tip = LockScreenProtocol.DefaultTip,
 			Locked = true
 		});
 		_topmostTimer.Start();
@@ -71,7 +71,7 @@ public partial class LockScreenWindow : Window
 		// Every "show" locks the overlay, whatever message.Locked says.
 		_locked = true;
 		tvLockTip.Text = string.IsNullOrWhiteSpace(message.Tip)
-			? "此设备已被家长锁屏\n如需继续使用，请联系家长解锁"
+			? LockScreenProtocol.DefaultTip
 			: message.Tip;
 		// The end time is kept so the timer tick can refresh the remaining-time text.
 		_endTime = message.EndTime;
@@ -248,7 +248,7 @@ public partial class LockScreenWindow : Window
 
 	private async Task ConnectAndPumpAsync(CancellationToken cancellationToken)
 	{
-		var pipe = new NamedPipeClientStream(".", "CleanRoom.LockScreen", PipeDirection.InOut, PipeOptions.Asynchronous);
+		var pipe = new NamedPipeClientStream(".", LockScreenProtocol.PipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
 		_pipe = pipe;
 
 		await pipe.ConnectAsync(3000, cancellationToken);
@@ -262,7 +262,7 @@ public partial class LockScreenWindow : Window
 		};
 
 		// "ready" tells the tray side the overlay can now receive commands.
-		await SendAsync(new LockScreenMessage { Event = "ready" }, cancellationToken);
+		await SendAsync(new LockScreenMessage { Event = LockScreenProtocol.EventReady }, cancellationToken);
 
 		while (!cancellationToken.IsCancellationRequested)
 		{
@@ -286,12 +286,12 @@ public partial class LockScreenWindow : Window
 
 	private Task DispatchAsync(LockScreenMessage message, CancellationToken cancellationToken)
 	{
-		if (string.Equals(message.Command, "show", StringComparison.OrdinalIgnoreCase))
+		if (string.Equals(message.Command, LockScreenProtocol.CommandShow, StringComparison.OrdinalIgnoreCase))
 		{
 			return Dispatcher.InvokeAsync(() => ApplyState(message)).Task;
 		}
 
-		if (string.Equals(message.Command, "hide", StringComparison.OrdinalIgnoreCase))
+		if (string.Equals(message.Command, LockScreenProtocol.CommandHide, StringComparison.OrdinalIgnoreCase))
 		{
 			return Dispatcher.InvokeAsync(HideOverlay).Task;
 		}

@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using CleanRoom.Core.Protocols;
 using Microsoft.Extensions.Logging;
 
 namespace CleanRoom.Service;
@@ -23,7 +24,7 @@ namespace CleanRoom.Service;
 public sealed class AppBlockNoticeService
 {
     private const string NoticeExecutableName = "数育帮学生守护.exe";
-    private const string NoticeArgument = "--app-block-notice";
+    private const string NoticeArgument = AppBlockNoticeProtocol.NoticeArgument;
     private readonly ILogger<AppBlockNoticeService> _logger;
 
     /// <summary>全局最小间隔：无论是哪个应用，2 秒内最多弹一次。</summary>
