@@ -25,18 +25,18 @@ public sealed class AppListRow
 		// Any state other than "limited" or "blocked", including null, uses the allowed colours.
 		BadgeBackground = item.State switch
 		{
-			"limited" => LimitedBadge,
-			"blocked" => BlockedBadge,
+			AppPolicyState.Limited => LimitedBadge,
+			AppPolicyState.Blocked => BlockedBadge,
 			_ => AllowedBadge
 		};
 		BadgeForeground = item.State switch
 		{
-			"limited" => LimitedText,
-			"blocked" => BlockedText,
+			AppPolicyState.Limited => LimitedText,
+			AppPolicyState.Blocked => BlockedText,
 			_ => AllowedText
 		};
 		// Only limited apps show used time against the limit; other states show only the reason.
-		Detail = item.State == "limited"
+		Detail = item.State == AppPolicyState.Limited
 			? $"{item.Reason} · 已用 {AppPolicyOverviewBuilder.DescribeDuration(item.UsedTimeSeconds)} / 限时 {AppPolicyOverviewBuilder.DescribeDuration(item.LimitTimeSeconds)}"
 			: item.Reason;
 	}

@@ -123,9 +123,9 @@ public static class AppPolicyOverviewBuilder
             active?.EndTime ?? 0,
             active?.Weekend ?? string.Empty,
             DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
-            items.Count(item => item.State == "allowed"),
-            items.Count(item => item.State == "limited"),
-            items.Count(item => item.State == "blocked"),
+            items.Count(item => item.State == AppPolicyState.Allowed),
+            items.Count(item => item.State == AppPolicyState.Limited),
+            items.Count(item => item.State == AppPolicyState.Blocked),
             items);
     }
 
@@ -151,7 +151,7 @@ public static class AppPolicyOverviewBuilder
             return new AppPolicyItem(
                 app.PackageName,
                 appName,
-                "allowed",
+                AppPolicyState.Allowed,
                 "允许使用",
                 0,
                 0,
@@ -161,21 +161,21 @@ public static class AppPolicyOverviewBuilder
 
         if (!enforcing)
         {
-            return new AppPolicyItem(app.PackageName, appName, "allowed", "允许使用", 0, 0, 0, "当前未启用管控");
+            return new AppPolicyItem(app.PackageName, appName, AppPolicyState.Allowed, "允许使用", 0, 0, 0, "当前未启用管控");
         }
 
         // Check order sets precedence: exemption, enforcement off, disallow list, allowlist, app
         // rules, then quota. An app both disallowed and allowed is blocked.
         if (disallow.Contains(app.PackageName, StringComparer.OrdinalIgnoreCase))
         {
-            return new AppPolicyItem(app.PackageName, appName, "blocked", "已禁用", 0, 0, 0, "当前时段被禁止使用");
+            return new AppPolicyItem(app.PackageName, appName, AppPolicyState.Blocked, "已禁用", 0, 0, 0, "当前时段被禁止使用");
         }
 
         // Apps in the hidden list pass the allowlist check just as allowed ones do.
         if (whitelistMode && !allow.Contains(app.PackageName, StringComparer.OrdinalIgnoreCase)
             && !hidden.Contains(app.PackageName, StringComparer.OrdinalIgnoreCase))
         {
-            return new AppPolicyItem(app.PackageName, appName, "blocked", "已禁用", 0, 0, 0, "不在当前允许使用的应用列表内");
+            return new AppPolicyItem(app.PackageName, appName, AppPolicyState.Blocked, "已禁用", 0, 0, 0, "不在当前允许使用的应用列表内");
         }
 
         // Rules are only consulted when at least one is enabled and the app has a known executable
@@ -183,12 +183,12 @@ public static class AppPolicyOverviewBuilder
         if (activeRuleCount > 0 && !string.IsNullOrWhiteSpace(app.ExecutablePath)
             && !RuleEvaluator.IsAllowed(app.ExecutablePath, rules))
         {
-            return new AppPolicyItem(app.PackageName, appName, "blocked", "已禁用", 0, 0, 0, "已被应用控制规则禁用");
+            return new AppPolicyItem(app.PackageName, appName, AppPolicyState.Blocked, "已禁用", 0, 0, 0, "已被应用控制规则禁用");
         }
 
         if (!hasQuota)
         {
-            return new AppPolicyItem(app.PackageName, appName, "allowed", "允许使用", 0, 0, 0, "当前策略允许使用");
+            return new AppPolicyItem(app.PackageName, appName, AppPolicyState.Allowed, "允许使用", 0, 0, 0, "当前策略允许使用");
         }
 
         var limit = limited!.LimitTimeSeconds;
@@ -199,7 +199,7 @@ public static class AppPolicyOverviewBuilder
             return new AppPolicyItem(
                 app.PackageName,
                 appName,
-                "blocked",
+                AppPolicyState.Blocked,
                 "已禁用",
                 limit,
                 used,
@@ -211,7 +211,7 @@ public static class AppPolicyOverviewBuilder
         return new AppPolicyItem(
             app.PackageName,
             appName,
-            "limited",
+            AppPolicyState.Limited,
             "限时使用",
             limit,
             used,
@@ -226,8 +226,8 @@ public static class AppPolicyOverviewBuilder
     {
         return state switch
         {
-            "blocked" => 2,
-            "limited" => 1,
+            AppPolicyState.Blocked => 2,
+            AppPolicyState.Limited => 1,
             _ => 0
         };
     }
