@@ -434,7 +434,7 @@ public static class ElasticTaskTypes
   /// IsSupported and Describe read this array. A new task type must be added here as well as to the
   /// switch arms in ToPlanType and FromPlanType.
   /// </summary>
-  public static readonly int[] Supported = [5, 6, 7];
+  public static readonly int[] Supported = [StudyPlan, ReadingCheck, SportsCheck];
 
   public const int StudyPlan = 5;
 

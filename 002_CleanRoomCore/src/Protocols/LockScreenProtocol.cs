@@ -41,7 +41,7 @@ public static class LockScreenProtocol
         DateTimeOffset end;
         // Values above 1,000,000 are read as Unix seconds. Smaller positive values are seconds
         // since local midnight, so 30600 means 08:30 today.
-        if (endTime > 1_000_000)
+        if (endTime > Models.TimePlan.AbsoluteTimeThreshold)
         {
             // Unix 时间戳（秒）
             end = DateTimeOffset.FromUnixTimeSeconds(endTime).ToLocalTime();

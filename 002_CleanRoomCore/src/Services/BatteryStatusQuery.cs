@@ -40,6 +40,6 @@ public static class BatteryStatusQuery
         var percent = status.BatteryLifePercent;
         // Values above 100 mean the charge is unknown.
         if (percent > 100) return null; // 255 == unknown
-        return (int)percent;
+        return percent;
     }
 }
